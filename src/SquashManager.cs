@@ -176,10 +176,10 @@ internal sealed class SquashManager : MonoBehaviour
     {
         try
         {
-            var animator = hero.GetComponentInChildren<HeroAnimationController>(true);
-            if (animator != null && animator.animator != null && animator.animator.Sprite != null)
+            var animationController = hero.GetComponentInChildren<HeroAnimationController>(true);
+            if (animationController != null && animationController.animator != null && animationController.animator.Sprite != null)
             {
-                return animator.animator.Sprite;
+                return animationController.animator.Sprite;
             }
         }
         catch (Exception) { }
