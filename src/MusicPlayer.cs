@@ -236,9 +236,8 @@ internal sealed class MusicPlayer : MonoBehaviour
                 continue;
             }
 
-            bool wasMuted;
             // A source with no recorded state is restored to unmuted.
-            source.mute = _previousMute.TryGetValue(kv.Key, out wasMuted) && wasMuted;
+            source.mute = _previousMute.TryGetValue(kv.Key, out var wasMuted) && wasMuted;
         }
 
         // Clearing both maps lets the next mute pass record fresh prior states.
